@@ -6,14 +6,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 using Windows.Storage;
 using Windows.ApplicationModel.Contacts;
 using Windows.ApplicationModel.Chat;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using OEMSDBackupRestore.Resources;
-using OEMWrapper;
 
 namespace OEMSDBackupRestore
 {
