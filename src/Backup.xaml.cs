@@ -139,7 +139,7 @@ namespace OEMSDBackupRestore
             }
             else
             {
-                txtblkBackupDescription.Text = "no items to back up found . . .";
+                txtblkNoBackupItemsFound.Text = "no items to back up found . . .";
                 txtblkNoBackupItemsFound.Visibility = Visibility.Visible;
                 grdBackup.Visibility = Visibility.Collapsed;
             }

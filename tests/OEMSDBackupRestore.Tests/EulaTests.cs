@@ -7,17 +7,20 @@ namespace OEMSDBackupRestore.Tests
     public class EulaTests
     {
         [Fact]
-        public void NewPhoneShowsTheAgreementUntilItIsAccepted()
+        public void AgreementShowsUntilAcceptedAndCancelEndsTheApp()
         {
             var phone = new Phone();
 
             string screen = phone.Start("tap nothere", "tap btnCancel");
             Assert.Contains("== EULAPage\nwbEULA: End user license agreement", screen);
             Assert.Contains("btnAgree: [agree]\nbtnCancel: [cancel]", screen);
-            Assert.Contains("no such control: nothere", screen);
+            Assert.Contains("no such control: nothere\n== EULAPage", screen);
+            Assert.DoesNotContain("tile:", screen);
             Assert.Equal(0, phone.ExitCode);
 
-            Assert.Contains("== EULAPage", phone.Start("tap btnAgree"));
+            screen = phone.Start("tap btnAgree");
+            Assert.StartsWith("== EULAPage", screen);
+            Assert.Contains("== MainPage", screen);
             Assert.StartsWith("== MainPage", phone.Start());
         }
     }
