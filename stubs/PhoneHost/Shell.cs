@@ -96,7 +96,7 @@ namespace PhoneHost
 
         void Do(string command, string argument)
         {
-            if (closed)
+            if (closed || Application.Current.HasTerminated)
                 return;
             switch (command)
             {

@@ -311,11 +311,6 @@ namespace Windows.Phone.PersonalInformation.Provisioning
                 }
                 email.Parameters.NonStandard = types;
             }
-            // vCard 3.0 keeps only spouses (X-SPOUSE) of the RELATED properties: write the others Apple's way.
-            IEnumerable<NonStandardProperty> related = ContactStore.Of(card.Relations)
-                .Where(r => !r.Parameters.RelationType.IsSet(Rel.Spouse) && !string.IsNullOrWhiteSpace(r.Value.ContactID?.String))
-                .Select(r => new NonStandardProperty("X-ABRELATEDNAMES", r.Value.ContactID.String));
-            card.NonStandards = ContactStore.Of(card.NonStandards).Concat(related).ToList();
             TextProperty displayName = ContactStore.Of(card.DisplayNames).FirstOrDefault();
             if (!ContactStore.Of(card.NameViews).Any() && displayName != null)
             {
