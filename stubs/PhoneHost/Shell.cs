@@ -22,13 +22,11 @@ namespace PhoneHost
     public sealed class Shell
     {
         readonly DispatcherSynchronizationContext ui = new DispatcherSynchronizationContext();
-        readonly TextWriter output;
         bool closed;
         int exitCode;
 
         Shell(string deviceFolder, TextWriter output)
         {
-            this.output = output;
             Device.Folder = Path.GetFullPath(deviceFolder);
             Device.Output = output;
             Directory.CreateDirectory(Path.Combine(Device.Folder, "C", "Data", "Users", "Public"));
@@ -78,19 +76,17 @@ namespace PhoneHost
             if (!closed && Application.Current.HasTerminated)
                 closed = true;
             if (!closed)
-                ui.Send(_ => Say(Screen()), null);
+                ui.Send(_ => Device.Say(Screen()), null);
         }
 
         void Fail(Exception e)
         {
             if (Application.Current != null && Application.Current.RaiseUnhandledException(e))
                 return;
-            Say("unhandled exception: " + e);
+            Device.Say("unhandled exception: " + e);
             exitCode = 1;
             closed = true;
         }
-
-        void Say(string text) => Device.Say(text);
 
         static PhoneApplicationPage Page => (PhoneApplicationPage)App.RootFrame.Content;
 
@@ -113,7 +109,7 @@ namespace PhoneHost
                     {
                         object item = picker.ItemsSource?.Cast<object>().FirstOrDefault(i => i.ToString() == (words.Length > 1 ? words[1] : ""));
                         if (item == null)
-                            Say(words[0] + " has no item " + (words.Length > 1 ? words[1] : ""));
+                            Device.Say(words[0] + " has no item " + (words.Length > 1 ? words[1] : ""));
                         else
                             picker.SelectedItem = item;
                     });
@@ -122,7 +118,7 @@ namespace PhoneHost
                     var menuItem = Page.ApplicationBar?.IsVisible == true
                         ? Page.ApplicationBar.MenuItems.OfType<ApplicationBarMenuItem>().FirstOrDefault(i => i.Text == argument) : null;
                     if (menuItem == null || !menuItem.IsEnabled)
-                        Say("no enabled menu item " + argument);
+                        Device.Say("no enabled menu item " + argument);
                     else
                         menuItem.RaiseClick();
                     break;
@@ -141,7 +137,7 @@ namespace PhoneHost
                     }
                     break;
                 default:
-                    Say("unknown command " + command);
+                    Device.Say("unknown command " + command);
                     break;
             }
         }
@@ -151,11 +147,11 @@ namespace PhoneHost
         {
             var control = Page.FindName(name) as T;
             if (control == null)
-                Say("no such control: " + name);
+                Device.Say("no such control: " + name);
             else if (!IsVisible(control))
-                Say(name + " is hidden");
+                Device.Say(name + " is hidden");
             else if (!control.IsEnabled)
-                Say(name + " is disabled");
+                Device.Say(name + " is disabled");
             else
                 action(control);
         }
@@ -176,13 +172,13 @@ namespace PhoneHost
             var service = PhoneApplicationService.Current;
             if (service.OpenPicker == null)
             {
-                Say("no folder picker is open");
+                Device.Say("no folder picker is open");
                 return;
             }
             string folder = path.Length == 0 ? null : Device.FromPhonePath(path);
             if (folder != null && !Directory.Exists(folder))
             {
-                Say("no folder " + path);
+                Device.Say("no folder " + path);
                 return;
             }
             var picker = service.OpenPicker;
