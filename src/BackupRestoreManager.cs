@@ -535,7 +535,8 @@ namespace OEMSDBackupRestore
                     await writer.FlushAsync();
                     writer.Close();
 
-                    await this.WriteIntegrityInfoAsync(xmlFile, smsBackupFolder);
+                    if (!await this.WriteIntegrityInfoAsync(xmlFile, smsBackupFolder))
+                        this.StopProcess();
                 }
             }
         }
@@ -619,7 +620,8 @@ namespace OEMSDBackupRestore
                     await writer.FlushAsync();
                     writer.Close();
 
-                    await this.WriteIntegrityInfoAsync(xmlFile, mmsBackupFolder);
+                    if (!await this.WriteIntegrityInfoAsync(xmlFile, mmsBackupFolder))
+                        this.StopProcess();
                 }
             }
         }
@@ -738,7 +740,8 @@ namespace OEMSDBackupRestore
                 {
                     break;
                 }
-                await Windows.Phone.PersonalInformation.Provisioning.ContactPartnerProvisioningManager.ImportVcardToSystemAsync(await listOFTempContactFiles[index].OpenReadAsync());
+                using (IRandomAccessStreamWithContentType vCardStream = await listOFTempContactFiles[index].OpenReadAsync())
+                    await Windows.Phone.PersonalInformation.Provisioning.ContactPartnerProvisioningManager.ImportVcardToSystemAsync(vCardStream);
                 await listOFTempContactFiles[index].DeleteAsync(StorageDeleteOption.PermanentDelete);
 
                 contactRestoreProgressed(index + 1, listOFTempContactFiles.Count);
@@ -764,7 +767,8 @@ namespace OEMSDBackupRestore
             var readerSettings = new System.Xml.XmlReaderSettings()
             {
                 Async = true,
-                CheckCharacters = false
+                CheckCharacters = false,
+                CloseInput = true
             };
 
             readerSettings.XmlResolver = null;
@@ -822,7 +826,8 @@ namespace OEMSDBackupRestore
             var readerSettings = new System.Xml.XmlReaderSettings()
             {
                 Async = true,
-                CheckCharacters = false
+                CheckCharacters = false,
+                CloseInput = true
             };
 
             readerSettings.XmlResolver = null;

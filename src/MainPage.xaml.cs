@@ -169,10 +169,11 @@ namespace OEMSDBackupRestore
                 if (backupFolder != null)
                 {
                     String token = StorageApplicationPermissions.FutureAccessList.Add(backupFolder);
-                    // The old entry is removed and then added again, so the key always holds the
-                    // latest token. Save() persists the change immediately.
+                    // The old token is removed from the access list and the setting, so the key
+                    // always holds the latest token. Save() persists the change immediately.
                     if (appSettings.Contains("BackupFolder"))
                     {
+                        StorageApplicationPermissions.FutureAccessList.Remove(appSettings["BackupFolder"] as string);
                         appSettings.Remove("BackupFolder");
                         appSettings.Add("BackupFolder", token);
                     }

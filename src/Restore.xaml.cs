@@ -37,8 +37,8 @@ namespace OEMSDBackupRestore
         }
 
         /// <summary>
-        /// The tray indicator is cleared when leaving, so an unfinished restore does not leave it
-        /// showing.
+        /// The tray indicator, which keeps showing the last restore's final status, is cleared when
+        /// leaving.
         /// </summary>
         protected override void OnNavigatedFrom(NavigationEventArgs e)
         {
@@ -182,13 +182,14 @@ namespace OEMSDBackupRestore
                 );
             }
 
+            // Checkboxes are re-enabled only for categories that have backup files, as on arrival.
             // Pickers are re-enabled only for categories that are still checked, matching their
             // XAML IsEnabled binding.
-            chkbxContacts.IsEnabled = true;
+            chkbxContacts.IsEnabled = (Application.Current as App).BackupManager.ContactBackupFiles.Count > 0;
             lstpkContactBackupFile.IsEnabled = chkbxContacts.IsChecked.Value;
-            chkbxMms.IsEnabled = true;
+            chkbxMms.IsEnabled = (Application.Current as App).BackupManager.MmsBackupFiles.Count > 0;
             lstpkMmsBackupFile.IsEnabled = chkbxMms.IsChecked.Value;
-            chkbxSms.IsEnabled = true;
+            chkbxSms.IsEnabled = (Application.Current as App).BackupManager.SmsBackupFiles.Count > 0;
             lstpkSmsBackupFile.IsEnabled = chkbxSms.IsChecked.Value;
             btnRestore.IsEnabled = true;
             this.btnStop.IsEnabled = false;
@@ -198,7 +199,7 @@ namespace OEMSDBackupRestore
                 prgbrRestoreProgress.Text = "restore complete . . .";
             else
                 prgbrRestoreProgress.Text = "restore interrupted . . .";
-            SystemTray.SetProgressIndicator(this, null);
+            prgbrRestoreProgress.IsIndeterminate = false;
 
             DisplayHelper.releaseDisplayRequest();
         }

@@ -207,6 +207,12 @@ namespace Windows.Storage.AccessCache
             return token;
         }
 
+        public void Remove(string token)
+        {
+            tokens.Remove(token);
+            tokens.Save();
+        }
+
         public Task<StorageFolder> GetFolderAsync(string token)
         {
             string folder = tokens.TryGetValue(token, out object path) ? Device.FromPhonePath((string)path) : null;
