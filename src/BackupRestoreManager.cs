@@ -14,7 +14,6 @@ using Windows.Phone.PersonalInformation.Provisioning;
 using Windows.Security.Cryptography;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Messages = Windows.ApplicationModel.Chat.ChatMessage;
 
 namespace OEMSDBackupRestore
 {
@@ -495,7 +494,7 @@ namespace OEMSDBackupRestore
         /// Carry out all tasks to perform a backup of SMS messages, and write the output to the phone's SD card
         /// in a subfolder called backup+restore/smsBackup
         /// </summary>
-        public async System.Threading.Tasks.Task BackupAllSmsAsync(List<Messages> allSms, Action<int> prepareSmsBackup, Action<int, int> smsBackupProgressed, Action finalizeSmsBackup)
+        public async System.Threading.Tasks.Task BackupAllSmsAsync(List<ChatMessage> allSms, Action<int> prepareSmsBackup, Action<int, int> smsBackupProgressed, Action finalizeSmsBackup)
         {
             // Collect SMS items
             prepareSmsBackup(allSms.Count);
@@ -544,9 +543,9 @@ namespace OEMSDBackupRestore
         /// <summary>
         /// Step  2 - Storage folder for SMS backup is create, if doesn't exist
         /// </summary>
-        async System.Threading.Tasks.Task<bool> PrepareSmsBackupAsync(List<Messages> smsList)
+        async System.Threading.Tasks.Task<bool> PrepareSmsBackupAsync(List<ChatMessage> smsList)
         {
-            List<Messages> messages = smsList;
+            List<ChatMessage> messages = smsList;
             if (messages == null || messages.Count.Equals(0))
                 return false;
 
@@ -558,7 +557,7 @@ namespace OEMSDBackupRestore
         /// <summary>
         /// Build the backup data for a single SMS message
         /// </summary>
-        Task<Message> BackupSmsMessageAsync(Messages smsMessage)
+        Task<Message> BackupSmsMessageAsync(ChatMessage smsMessage)
         {
             return Task.Run<Message>(() =>
                 {
@@ -580,7 +579,7 @@ namespace OEMSDBackupRestore
         /// Carry out all tasks to perform a backup of MMS messages, and write the output to the phone's SD card
         /// in a subfolder called backup+restore/mmsBackup
         /// </summary>
-        public async System.Threading.Tasks.Task BackupAllMmsAsync(List<Messages> allMms, Action<int> prepareMmsBackup, Action<int, int> mmsBackupProgressed, Action finalizeMmsBackup)
+        public async System.Threading.Tasks.Task BackupAllMmsAsync(List<ChatMessage> allMms, Action<int> prepareMmsBackup, Action<int, int> mmsBackupProgressed, Action finalizeMmsBackup)
         {
             // Collect MMS items
             prepareMmsBackup(allMms.Count);
@@ -629,9 +628,9 @@ namespace OEMSDBackupRestore
         /// <summary>
         /// Step  2 - Storage folder for MMS backup is created, if doesn't exist
         /// </summary>
-        async System.Threading.Tasks.Task<bool> PrepareMmsBackupAsync(List<Messages> mmsList)
+        async System.Threading.Tasks.Task<bool> PrepareMmsBackupAsync(List<ChatMessage> mmsList)
         {
-            List<Messages> messages = mmsList;
+            List<ChatMessage> messages = mmsList;
             if (messages == null || messages.Count.Equals(0))
                 return false;
 
@@ -643,7 +642,7 @@ namespace OEMSDBackupRestore
         /// <summary>
         /// Build the backup data, including attachments, for a single MMS message
         /// </summary>
-        async Task<Message> BackupMmsMessageAsync(Messages mmsMessage)
+        async Task<Message> BackupMmsMessageAsync(ChatMessage mmsMessage)
         {
             Message message = new Message()
             {
