@@ -239,8 +239,7 @@ namespace OEMSDBackupRestore
                 // ResourceFlowDirection must be the exact name of a FlowDirection member. Any
                 // other text makes Enum.Parse throw, and that exception reaches the catch block
                 // below.
-                FlowDirection flow = (FlowDirection)Enum.Parse(typeof(FlowDirection), AppResources.ResourceFlowDirection);
-                RootFrame.FlowDirection = flow;
+                RootFrame.FlowDirection = (FlowDirection)Enum.Parse(typeof(FlowDirection), AppResources.ResourceFlowDirection);
             }
             catch
             {

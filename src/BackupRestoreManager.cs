@@ -135,7 +135,7 @@ namespace OEMSDBackupRestore
                 if (contactBackupFolder == null)
                     return new List<string>();
 
-                return (from contactFile in contactBackupFolder.GetFilesAsync().AsTask().Result.Cast<IStorageFile>()
+                return (from contactFile in contactBackupFolder.GetFilesAsync().AsTask().Result
                         where contactFile.Path.EndsWith(".vcf")
                         select Path.GetFileNameWithoutExtension(contactFile.Name)).ToList();
             }
@@ -150,11 +150,11 @@ namespace OEMSDBackupRestore
 
                 var consolidatedMessages = new List<string>();
 
-                var smsFiles = (from contactFile in smsBackupFolder.GetFilesAsync().AsTask().Result.Cast<IStorageFile>()
+                var smsFiles = (from contactFile in smsBackupFolder.GetFilesAsync().AsTask().Result
                                 where contactFile.Path.EndsWith(".msg")
                                 select Path.GetFileNameWithoutExtension(contactFile.Name)).ToList();
 
-                var smsFilesWithoutAttachments = (from contactFile in smsBackupFolder.GetFilesAsync().AsTask().Result.Cast<IStorageFile>()
+                var smsFilesWithoutAttachments = (from contactFile in smsBackupFolder.GetFilesAsync().AsTask().Result
                                                   where contactFile.Path.EndsWith(".hsh")
                                                   select Path.GetFileNameWithoutExtension(contactFile.Name)).ToList();
 
@@ -180,11 +180,11 @@ namespace OEMSDBackupRestore
 
                 var consolidatedMessages = new List<string>();
 
-                var smsFiles = (from contactFile in mmsBackupFolder.GetFilesAsync().AsTask().Result.Cast<IStorageFile>()
+                var smsFiles = (from contactFile in mmsBackupFolder.GetFilesAsync().AsTask().Result
                                 where contactFile.Path.EndsWith(".msg")
                                 select Path.GetFileNameWithoutExtension(contactFile.Name)).ToList();
 
-                var smsFilesWithoutAttachments = (from contactFile in mmsBackupFolder.GetFilesAsync().AsTask().Result.Cast<IStorageFile>()
+                var smsFilesWithoutAttachments = (from contactFile in mmsBackupFolder.GetFilesAsync().AsTask().Result
                                                   where contactFile.Path.EndsWith(".hsh")
                                                   select Path.GetFileNameWithoutExtension(contactFile.Name)).ToList();
 
@@ -209,7 +209,7 @@ namespace OEMSDBackupRestore
                 if (contactBackupFolder == null)
                     return false;
 
-                return (from contactFile in contactBackupFolder.GetFilesAsync().AsTask().Result.Cast<IStorageFile>()
+                return (from contactFile in contactBackupFolder.GetFilesAsync().AsTask().Result
                         where contactFile.Path.EndsWith(".vcf")
                         select contactFile).Count() > 0;
             }
@@ -222,7 +222,7 @@ namespace OEMSDBackupRestore
                 if (smsBackupFolder == null)
                     return false;
 
-                return (from contactFile in smsBackupFolder.GetFilesAsync().AsTask().Result.Cast<IStorageFile>()
+                return (from contactFile in smsBackupFolder.GetFilesAsync().AsTask().Result
                         where contactFile.Path.EndsWith(".msg")
                         select contactFile).Count() > 0;
             }
@@ -235,7 +235,7 @@ namespace OEMSDBackupRestore
                 if (mmsBackupFolder == null)
                     return false;
 
-                return (from contactFile in mmsBackupFolder.GetFilesAsync().AsTask().Result.Cast<IStorageFile>()
+                return (from contactFile in mmsBackupFolder.GetFilesAsync().AsTask().Result
                         where contactFile.Path.EndsWith(".msg")
                         select contactFile).Count() > 0;
             }
@@ -305,8 +305,7 @@ namespace OEMSDBackupRestore
         /// </summary>
         async System.Threading.Tasks.Task<bool> PrepareContactsBackupAsync(List<Contact> contactList)
         {
-            List<Contact> contacts = contactList;
-            if (contacts == null || contacts.Count.Equals(0))
+            if (contactList == null || contactList.Count.Equals(0))
                 return false;
 
             this.contactBackupFolder = await this.backupFolder.CreateFolderAsync(CONTACT_BACKUP_FOLDER_NAME, CreationCollisionOption.OpenIfExists);
@@ -545,8 +544,7 @@ namespace OEMSDBackupRestore
         /// </summary>
         async System.Threading.Tasks.Task<bool> PrepareSmsBackupAsync(List<ChatMessage> smsList)
         {
-            List<ChatMessage> messages = smsList;
-            if (messages == null || messages.Count.Equals(0))
+            if (smsList == null || smsList.Count.Equals(0))
                 return false;
 
             this.smsBackupFolder = await this.backupFolder.CreateFolderAsync(SMS_BACKUP_FOLDER_NAME, CreationCollisionOption.OpenIfExists);
@@ -630,8 +628,7 @@ namespace OEMSDBackupRestore
         /// </summary>
         async System.Threading.Tasks.Task<bool> PrepareMmsBackupAsync(List<ChatMessage> mmsList)
         {
-            List<ChatMessage> messages = mmsList;
-            if (messages == null || messages.Count.Equals(0))
+            if (mmsList == null || mmsList.Count.Equals(0))
                 return false;
 
             this.mmsBackupFolder = await this.backupFolder.CreateFolderAsync(MMS_BACKUP_FOLDER_NAME, CreationCollisionOption.OpenIfExists);
