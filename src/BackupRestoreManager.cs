@@ -301,7 +301,7 @@ namespace OEMSDBackupRestore
         }
 
         /// <summary>
-        /// Step  2 - Storage folder for contact backup is create, if doesn't exist
+        /// Storage folder for contact backup is created, if it doesn't exist
         /// </summary>
         async System.Threading.Tasks.Task<bool> PrepareContactsBackupAsync(List<Contact> contactList)
         {
@@ -540,7 +540,7 @@ namespace OEMSDBackupRestore
         }
 
         /// <summary>
-        /// Step  2 - Storage folder for SMS backup is create, if doesn't exist
+        /// Storage folder for SMS backup is created, if it doesn't exist
         /// </summary>
         async System.Threading.Tasks.Task<bool> PrepareSmsBackupAsync(List<ChatMessage> smsList)
         {
@@ -624,7 +624,7 @@ namespace OEMSDBackupRestore
         }
 
         /// <summary>
-        /// Step  2 - Storage folder for MMS backup is created, if doesn't exist
+        /// Storage folder for MMS backup is created, if it doesn't exist
         /// </summary>
         async System.Threading.Tasks.Task<bool> PrepareMmsBackupAsync(List<ChatMessage> mmsList)
         {
