@@ -113,14 +113,14 @@ namespace OEMSDBackupRestore
                         }
 
                         // Sets properties to detect if phone content is available for backup
-                        var cman = await ContactManager.RequestStoreAsync();
-                        var conts = await cman.FindContactsAsync();
-                        this.AreContactsAvailableForBackup = conts != null && !conts.Count.Equals(0);
+                        var contactStore = await ContactManager.RequestStoreAsync();
+                        var contacts = await contactStore.FindContactsAsync();
+                        this.AreContactsAvailableForBackup = contacts != null && !contacts.Count.Equals(0);
 
-                        var smsManager = await ChatMessageManager.RequestStoreAsync();
-                        var smss = await smsManager.GetMessageReader().ReadBatchAsync();
-                        this.AreSmsAvailableForBackup = smss.Count(chatMessage => chatMessage.Attachments == null || chatMessage.Attachments.Count.Equals(0)) > 0; // Count SMS messages
-                        this.AreMmsAvailableForBackup = smss.Count(chatMessage => chatMessage.Attachments != null && chatMessage.Attachments.Count > 0) > 0; // Count MMS messages
+                        var messageStore = await ChatMessageManager.RequestStoreAsync();
+                        var messages = await messageStore.GetMessageReader().ReadBatchAsync();
+                        this.AreSmsAvailableForBackup = messages.Count(chatMessage => chatMessage.Attachments == null || chatMessage.Attachments.Count.Equals(0)) > 0; // Count SMS messages
+                        this.AreMmsAvailableForBackup = messages.Count(chatMessage => chatMessage.Attachments != null && chatMessage.Attachments.Count > 0) > 0; // Count MMS messages
                     }
                 });
 
@@ -150,20 +150,20 @@ namespace OEMSDBackupRestore
 
                 var consolidatedMessages = new List<string>();
 
-                var smsFiles = (from contactFile in smsBackupFolder.GetFilesAsync().AsTask().Result
-                                where contactFile.Path.EndsWith(".msg")
-                                select Path.GetFileNameWithoutExtension(contactFile.Name)).ToList();
+                var smsFiles = (from smsFile in smsBackupFolder.GetFilesAsync().AsTask().Result
+                                where smsFile.Path.EndsWith(".msg")
+                                select Path.GetFileNameWithoutExtension(smsFile.Name)).ToList();
 
-                var smsFilesWithoutAttachments = (from contactFile in smsBackupFolder.GetFilesAsync().AsTask().Result
-                                                  where contactFile.Path.EndsWith(".hsh")
-                                                  select Path.GetFileNameWithoutExtension(contactFile.Name)).ToList();
+                var hashFiles = (from smsFile in smsBackupFolder.GetFilesAsync().AsTask().Result
+                                 where smsFile.Path.EndsWith(".hsh")
+                                 select Path.GetFileNameWithoutExtension(smsFile.Name)).ToList();
 
                 foreach (var item in smsFiles)
                 {
-                    if (smsFilesWithoutAttachments.Contains(item))
+                    if (hashFiles.Contains(item))
                     {
                         consolidatedMessages.Add(item);
-                        smsFilesWithoutAttachments.Remove(item);
+                        hashFiles.Remove(item);
                     }
                 }
 
@@ -180,20 +180,20 @@ namespace OEMSDBackupRestore
 
                 var consolidatedMessages = new List<string>();
 
-                var smsFiles = (from contactFile in mmsBackupFolder.GetFilesAsync().AsTask().Result
-                                where contactFile.Path.EndsWith(".msg")
-                                select Path.GetFileNameWithoutExtension(contactFile.Name)).ToList();
+                var mmsFiles = (from mmsFile in mmsBackupFolder.GetFilesAsync().AsTask().Result
+                                where mmsFile.Path.EndsWith(".msg")
+                                select Path.GetFileNameWithoutExtension(mmsFile.Name)).ToList();
 
-                var smsFilesWithoutAttachments = (from contactFile in mmsBackupFolder.GetFilesAsync().AsTask().Result
-                                                  where contactFile.Path.EndsWith(".hsh")
-                                                  select Path.GetFileNameWithoutExtension(contactFile.Name)).ToList();
+                var hashFiles = (from mmsFile in mmsBackupFolder.GetFilesAsync().AsTask().Result
+                                 where mmsFile.Path.EndsWith(".hsh")
+                                 select Path.GetFileNameWithoutExtension(mmsFile.Name)).ToList();
 
-                foreach (var item in smsFiles)
+                foreach (var item in mmsFiles)
                 {
-                    if (smsFilesWithoutAttachments.Contains(item))
+                    if (hashFiles.Contains(item))
                     {
                         consolidatedMessages.Add(item);
-                        smsFilesWithoutAttachments.Remove(item);
+                        hashFiles.Remove(item);
                     }
                 }
 
@@ -222,9 +222,9 @@ namespace OEMSDBackupRestore
                 if (smsBackupFolder == null)
                     return false;
 
-                return (from contactFile in smsBackupFolder.GetFilesAsync().AsTask().Result
-                        where contactFile.Path.EndsWith(".msg")
-                        select contactFile).Count() > 0;
+                return (from smsFile in smsBackupFolder.GetFilesAsync().AsTask().Result
+                        where smsFile.Path.EndsWith(".msg")
+                        select smsFile).Count() > 0;
             }
         }
 
@@ -235,9 +235,9 @@ namespace OEMSDBackupRestore
                 if (mmsBackupFolder == null)
                     return false;
 
-                return (from contactFile in mmsBackupFolder.GetFilesAsync().AsTask().Result
-                        where contactFile.Path.EndsWith(".msg")
-                        select contactFile).Count() > 0;
+                return (from mmsFile in mmsBackupFolder.GetFilesAsync().AsTask().Result
+                        where mmsFile.Path.EndsWith(".msg")
+                        select mmsFile).Count() > 0;
             }
         }
 
@@ -499,12 +499,12 @@ namespace OEMSDBackupRestore
             prepareSmsBackup(allSms.Count);
             if (await this.PrepareSmsBackupAsync(allSms))
             {
-                List<Message> SMSList = new List<Message>();
+                List<Message> smsList = new List<Message>();
 
                 for (int index = 0; index < allSms.Count; index++)
                 {
                     Message backupData = await this.BackupSmsMessageAsync(allSms[index]);
-                    SMSList.Add(backupData);
+                    smsList.Add(backupData);
 
                     smsBackupProgressed(index + 1, allSms.Count);
 
@@ -525,7 +525,7 @@ namespace OEMSDBackupRestore
                     var writer = new StreamWriter(xmlFileStream);
 
                     var xmlWriter = System.Xml.XmlWriter.Create(writer, new System.Xml.XmlWriterSettings() { Async = true, CheckCharacters = false });
-                    xmlDocSerializer.Serialize(xmlWriter, SMSList);
+                    xmlDocSerializer.Serialize(xmlWriter, smsList);
 
                     await xmlWriter.FlushAsync();
                     xmlWriter.Dispose();
@@ -583,12 +583,12 @@ namespace OEMSDBackupRestore
             prepareMmsBackup(allMms.Count);
             if (await this.PrepareMmsBackupAsync(allMms))
             {
-                List<Message> MMSList = new List<Message>();
+                List<Message> mmsList = new List<Message>();
 
                 for (int index = 0; index < allMms.Count; index++)
                 {
                     Message backupData = await this.BackupMmsMessageAsync(allMms[index]);
-                    MMSList.Add(backupData);
+                    mmsList.Add(backupData);
 
                     mmsBackupProgressed(index + 1, allMms.Count);
 
@@ -609,7 +609,7 @@ namespace OEMSDBackupRestore
                     var writer = new StreamWriter(xmlFileStream);
 
                     var xmlWriter = System.Xml.XmlWriter.Create(writer, new System.Xml.XmlWriterSettings() { Async = true, CheckCharacters = false });
-                    xmlDocSerializer.Serialize(xmlWriter, MMSList);
+                    xmlDocSerializer.Serialize(xmlWriter, mmsList);
 
                     await xmlWriter.FlushAsync();
                     xmlWriter.Dispose();
@@ -688,7 +688,7 @@ namespace OEMSDBackupRestore
 
             List<string> fileContent = new List<string>(await FileIO.ReadLinesAsync(requiredVCardFile.ElementAt(0)));
 
-            List<IStorageFile> listOFTempContactFiles = new List<IStorageFile>();
+            List<IStorageFile> listOfTempContactFiles = new List<IStorageFile>();
             List<string> lines = new List<string>();
 
             IStorageFile contactFile = null;
@@ -715,7 +715,7 @@ namespace OEMSDBackupRestore
                 {
                     lines.Add(fileContent[0]);
                     await FileIO.WriteLinesAsync(contactFile, lines);
-                    listOFTempContactFiles.Add(contactFile);
+                    listOfTempContactFiles.Add(contactFile);
 
                     lines.Clear();
                     lines = null;
@@ -728,37 +728,37 @@ namespace OEMSDBackupRestore
                 fileContent.RemoveAt(0);
             }
 
-            contactRestoreStarted(listOFTempContactFiles.Count);
+            contactRestoreStarted(listOfTempContactFiles.Count);
 
-            for (int index = 0; index < listOFTempContactFiles.Count; index++)
+            for (int index = 0; index < listOfTempContactFiles.Count; index++)
             {
                 if (this.stopProcess)
                 {
                     break;
                 }
-                using (IRandomAccessStreamWithContentType vCardStream = await listOFTempContactFiles[index].OpenReadAsync())
+                using (IRandomAccessStreamWithContentType vCardStream = await listOfTempContactFiles[index].OpenReadAsync())
                     await Windows.Phone.PersonalInformation.Provisioning.ContactPartnerProvisioningManager.ImportVcardToSystemAsync(vCardStream);
-                await listOFTempContactFiles[index].DeleteAsync(StorageDeleteOption.PermanentDelete);
+                await listOfTempContactFiles[index].DeleteAsync(StorageDeleteOption.PermanentDelete);
 
-                contactRestoreProgressed(index + 1, listOFTempContactFiles.Count);
+                contactRestoreProgressed(index + 1, listOfTempContactFiles.Count);
             }
         }
 
         /// <summary>
         /// Kickoff restore process for selected SMS. Check for the backup file otherwise can't proceed.
         /// </summary>
-        public async System.Threading.Tasks.Task RestoreSmsMessagesAsync(string selectedBackupFile, Action prepareSmsRestore, Action<int> smsRestoreStarted, Action<int, int> smsRestoreProrgressed, Action<bool> smsRestoreIntegerityCheck)
+        public async System.Threading.Tasks.Task RestoreSmsMessagesAsync(string selectedBackupFile, Action prepareSmsRestore, Action<int> smsRestoreStarted, Action<int, int> smsRestoreProgressed, Action<bool> smsRestoreIntegrityCheck)
         {
             prepareSmsRestore();
 
-            var requiredSmsFile = (from vCardFile in (await smsBackupFolder.GetFilesAsync()) where vCardFile.Name.Equals(string.Format("{0}.msg", selectedBackupFile)) select vCardFile);
+            var requiredSmsFile = (from smsFile in (await smsBackupFolder.GetFilesAsync()) where smsFile.Name.Equals(string.Format("{0}.msg", selectedBackupFile)) select smsFile);
             if (requiredSmsFile.Count().Equals(0))
                 return;
 
             var xmlDocSerializer = new XmlSerializer(typeof(List<Message>));
 
             var currentFile = requiredSmsFile.ElementAt(0);
-            var currentXmLStream = await currentFile.OpenStreamForReadAsync();
+            var currentXmlStream = await currentFile.OpenStreamForReadAsync();
 
             var readerSettings = new System.Xml.XmlReaderSettings()
             {
@@ -769,9 +769,9 @@ namespace OEMSDBackupRestore
 
             readerSettings.XmlResolver = null;
 
-            var reader = System.Xml.XmlReader.Create(currentXmLStream, readerSettings);
+            var reader = System.Xml.XmlReader.Create(currentXmlStream, readerSettings);
 
-            List<Message> sMSList = xmlDocSerializer.Deserialize(reader) as List<Message> ?? new List<Message>();
+            List<Message> smsList = xmlDocSerializer.Deserialize(reader) as List<Message> ?? new List<Message>();
 
             reader.Close();
             reader.Dispose();
@@ -780,44 +780,44 @@ namespace OEMSDBackupRestore
 
             if (backupIntegrityStatus)
             {
-                smsRestoreStarted(sMSList.Count);
+                smsRestoreStarted(smsList.Count);
 
-                for (int count = 0; count < sMSList.Count; count++)
+                for (int count = 0; count < smsList.Count; count++)
                 {
                     if (this.stopProcess)
                     {
                         break;
                     }
 
-                    if (sMSList[count].IsIncoming)
-                        await MessagePartnerProvisioningManager.ImportSmsToSystemAsync(sMSList[count].IsIncoming, sMSList[count].IsRead, sMSList[count].Body, sMSList[count].Sender, null, DateTimeOffset.FromFileTime(sMSList[count].LocalTimestamp));
+                    if (smsList[count].IsIncoming)
+                        await MessagePartnerProvisioningManager.ImportSmsToSystemAsync(smsList[count].IsIncoming, smsList[count].IsRead, smsList[count].Body, smsList[count].Sender, null, DateTimeOffset.FromFileTime(smsList[count].LocalTimestamp));
                     else
-                        await MessagePartnerProvisioningManager.ImportSmsToSystemAsync(sMSList[count].IsIncoming, sMSList[count].IsRead, sMSList[count].Body, string.Empty, sMSList[count].Recepients, DateTimeOffset.FromFileTime(sMSList[count].LocalTimestamp));
+                        await MessagePartnerProvisioningManager.ImportSmsToSystemAsync(smsList[count].IsIncoming, smsList[count].IsRead, smsList[count].Body, string.Empty, smsList[count].Recepients, DateTimeOffset.FromFileTime(smsList[count].LocalTimestamp));
 
-                    smsRestoreProrgressed(count + 1, sMSList.Count);
+                    smsRestoreProgressed(count + 1, smsList.Count);
                 }
             }
             else
             {
-                smsRestoreIntegerityCheck(backupIntegrityStatus);
+                smsRestoreIntegrityCheck(backupIntegrityStatus);
             }
         }
 
         /// <summary>
         /// Kickoff restore process for selected MMS. Check for the backup file otherwise can't proceed.
         /// </summary>
-        public async System.Threading.Tasks.Task RestoreMmsMessagesAsync(string selectedBackupFile, Action prepareMmsRestore, Action<int> mmsRestoreStarted, Action<int, int> mmsRestoreProgressed, Action<bool> mmsRestoreIntegerityCheck)
+        public async System.Threading.Tasks.Task RestoreMmsMessagesAsync(string selectedBackupFile, Action prepareMmsRestore, Action<int> mmsRestoreStarted, Action<int, int> mmsRestoreProgressed, Action<bool> mmsRestoreIntegrityCheck)
         {
             prepareMmsRestore();
 
-            var requiredSmsFile = (from vCardFile in (await mmsBackupFolder.GetFilesAsync()) where vCardFile.Name.Equals(string.Format("{0}.msg", selectedBackupFile)) select vCardFile);
-            if (requiredSmsFile.Count().Equals(0))
+            var requiredMmsFile = (from mmsFile in (await mmsBackupFolder.GetFilesAsync()) where mmsFile.Name.Equals(string.Format("{0}.msg", selectedBackupFile)) select mmsFile);
+            if (requiredMmsFile.Count().Equals(0))
                 return;
 
             var xmlDocSerializer = new XmlSerializer(typeof(List<Message>));
 
-            var currentFile = requiredSmsFile.ElementAt(0);
-            var currentXmLStream = await currentFile.OpenStreamForReadAsync();
+            var currentFile = requiredMmsFile.ElementAt(0);
+            var currentXmlStream = await currentFile.OpenStreamForReadAsync();
 
             var readerSettings = new System.Xml.XmlReaderSettings()
             {
@@ -828,9 +828,9 @@ namespace OEMSDBackupRestore
 
             readerSettings.XmlResolver = null;
 
-            var reader = System.Xml.XmlReader.Create(currentXmLStream, readerSettings);
+            var reader = System.Xml.XmlReader.Create(currentXmlStream, readerSettings);
 
-            List<Message> mMSList = xmlDocSerializer.Deserialize(reader) as List<Message> ?? new List<Message>();
+            List<Message> mmsList = xmlDocSerializer.Deserialize(reader) as List<Message> ?? new List<Message>();
 
             reader.Close();
             reader.Dispose();
@@ -839,9 +839,9 @@ namespace OEMSDBackupRestore
 
             if (backupIntegrityStatus)
             {
-                mmsRestoreStarted(mMSList.Count);
+                mmsRestoreStarted(mmsList.Count);
 
-                int count = mMSList.Count;
+                int count = mmsList.Count;
                 for (int j = 0; j < count; j++)
                 {
                     if (this.stopProcess)
@@ -851,15 +851,15 @@ namespace OEMSDBackupRestore
 
                     List<Dictionary<string, Object>> mmsItems = new List<Dictionary<string, Object>>();
 
-                    var mms = mMSList[j];
-                    for (int lcv = 0; lcv < mMSList[j].Attachments.Count; lcv++)
+                    var mms = mmsList[j];
+                    for (int attachmentIndex = 0; attachmentIndex < mmsList[j].Attachments.Count; attachmentIndex++)
                     {
-                        MessageAttachment attachment = mms.Attachments[lcv];
+                        MessageAttachment attachment = mms.Attachments[attachmentIndex];
                         byte[] attachmentContentBytes = Convert.FromBase64String(attachment.AttachmentDataBase64String);
 
                         if ((App.Current as App).MimeTypes.ContainsKey(attachment.AttachmentContentType))
                         {
-                            string fileName = string.Format("fileName{1}{0}", (App.Current as App).MimeTypes[attachment.AttachmentContentType], lcv);
+                            string fileName = string.Format("fileName{1}{0}", (App.Current as App).MimeTypes[attachment.AttachmentContentType], attachmentIndex);
                             var file = await ApplicationData.Current.LocalFolder.CreateFileAsync(fileName, CreationCollisionOption.ReplaceExisting);
                             await FileIO.WriteBufferAsync(file, attachmentContentBytes.AsBuffer());
 
@@ -875,17 +875,17 @@ namespace OEMSDBackupRestore
                         }
                     }
 
-                    if (mMSList[j].IsIncoming)
-                        await MessagePartnerProvisioningManager.ImportMmsToSystemAsync(mMSList[j].IsIncoming, mMSList[j].IsRead, mMSList[j].Body, mMSList[j].Sender, null, DateTimeOffset.FromFileTime(mMSList[j].LocalTimestamp), mmsItems);
+                    if (mmsList[j].IsIncoming)
+                        await MessagePartnerProvisioningManager.ImportMmsToSystemAsync(mmsList[j].IsIncoming, mmsList[j].IsRead, mmsList[j].Body, mmsList[j].Sender, null, DateTimeOffset.FromFileTime(mmsList[j].LocalTimestamp), mmsItems);
                     else
-                        await MessagePartnerProvisioningManager.ImportMmsToSystemAsync(mMSList[j].IsIncoming, mMSList[j].IsRead, mMSList[j].Body, mMSList[j].Sender, mMSList[j].Recepients, DateTimeOffset.FromFileTime(mMSList[j].LocalTimestamp), mmsItems);
+                        await MessagePartnerProvisioningManager.ImportMmsToSystemAsync(mmsList[j].IsIncoming, mmsList[j].IsRead, mmsList[j].Body, mmsList[j].Sender, mmsList[j].Recepients, DateTimeOffset.FromFileTime(mmsList[j].LocalTimestamp), mmsItems);
 
-                    mmsRestoreProgressed(j + 1, mMSList.Count);
+                    mmsRestoreProgressed(j + 1, mmsList.Count);
                 }
             }
             else
             {
-                mmsRestoreIntegerityCheck(backupIntegrityStatus);
+                mmsRestoreIntegrityCheck(backupIntegrityStatus);
             }
         }
 
@@ -898,10 +898,10 @@ namespace OEMSDBackupRestore
 
                 using (Stream stream = await integrityInfoFile.OpenStreamForReadAsync())
                 {
-                    StreamReader fStream = new StreamReader(stream);
-                    string content = await fStream.ReadToEndAsync();
-                    fStream.Close();
-                    fStream.Dispose();
+                    StreamReader streamReader = new StreamReader(stream);
+                    string content = await streamReader.ReadToEndAsync();
+                    streamReader.Close();
+                    streamReader.Dispose();
                     if (content == strEncHashXmlContent)
                         return true;
                     else
@@ -924,11 +924,11 @@ namespace OEMSDBackupRestore
 
                 using (Stream stream = await integrityInfoFile.OpenStreamForWriteAsync())
                 {
-                    StreamWriter fStream = new StreamWriter(stream);
-                    await fStream.WriteAsync(strEncHashXmlContent);
-                    await fStream.FlushAsync();
-                    fStream.Close();
-                    fStream.Dispose();
+                    StreamWriter streamWriter = new StreamWriter(stream);
+                    await streamWriter.WriteAsync(strEncHashXmlContent);
+                    await streamWriter.FlushAsync();
+                    streamWriter.Close();
+                    streamWriter.Dispose();
                     return true;
                 }
             }
@@ -945,12 +945,12 @@ namespace OEMSDBackupRestore
             {
                 using (Stream stream = await xmlFile.OpenStreamForReadAsync())
                 {
-                    StreamReader fStream = new StreamReader(stream);
+                    StreamReader streamReader = new StreamReader(stream);
                     SHA256Managed sha256 = new SHA256Managed();
-                    var input = CryptographicBuffer.ConvertStringToBinary(await fStream.ReadToEndAsync(), BinaryStringEncoding.Utf8).ToArray();
-                    fStream.Close();
-                    fStream.Dispose();
-                    fStream = null;
+                    var input = CryptographicBuffer.ConvertStringToBinary(await streamReader.ReadToEndAsync(), BinaryStringEncoding.Utf8).ToArray();
+                    streamReader.Close();
+                    streamReader.Dispose();
+                    streamReader = null;
 
                     var hash = sha256.ComputeHash(input);
 
