@@ -122,7 +122,7 @@ namespace OEMSDBackupRestore
         {
             // The display request is released when the app is left, so the screen can time out
             // while the app is in the background.
-            SetCommentInfo();
+            UpdateTile();
             DisplayHelper.releaseDisplayRequest();
         }
 
@@ -130,7 +130,7 @@ namespace OEMSDBackupRestore
         // 此代码在应用程序停用时不执行
         private void Application_Closing(object sender, ClosingEventArgs e)
         {
-            SetCommentInfo();
+            UpdateTile();
             DisplayHelper.releaseDisplayRequest();
         }
 
@@ -263,23 +263,23 @@ namespace OEMSDBackupRestore
             }
         }
 
-        private void SetCommentInfo()
+        private void UpdateTile()
         {
-            var tiledata = new Microsoft.Phone.Shell.StandardTileData();
+            var tileData = new Microsoft.Phone.Shell.StandardTileData();
             // Runs on both deactivation and closing, so the tile title reflects the card state at
             // the moment the app is left. BackupManager is set only in Launching and Activated, so
             // this assumes one of them has already run.
-            tiledata.Title = (Application.Current as App).BackupManager.HasSDCard ? "backup contacts and messages to SD card" : "no SD card found";
+            tileData.Title = (Application.Current as App).BackupManager.HasSDCard ? "backup contacts and messages to SD card" : "no SD card found";
             // Only the first active tile is updated. If no tile is present, a new one pointing at
             // the main page is created instead.
             Microsoft.Phone.Shell.ShellTile tile = ShellTile.ActiveTiles.FirstOrDefault();
             if (tile != null)
             {
-                tile.Update(tiledata);
+                tile.Update(tileData);
             }
             else
             {
-                Microsoft.Phone.Shell.ShellTile.Create(new Uri("/MainPage.xaml"), tiledata);
+                Microsoft.Phone.Shell.ShellTile.Create(new Uri("/MainPage.xaml"), tileData);
             }
         }
     }

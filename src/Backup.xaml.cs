@@ -56,13 +56,13 @@ namespace OEMSDBackupRestore
             bool isSmsAvailable = true;
 
             var contactStore = await Windows.ApplicationModel.Contacts.ContactManager.RequestStoreAsync();
-            var temp = await contactStore.FindContactsAsync();
+            var contacts = await contactStore.FindContactsAsync();
 
             // contactList is only assigned when at least one contact exists; otherwise the
             // contacts checkbox is disabled, so the null list never reaches the backup call.
-            if (temp != null && temp.Count != 0)
+            if (contacts != null && contacts.Count != 0)
             {
-                contactList = temp.ToList();
+                contactList = contacts.ToList();
             }
             else
             {
@@ -72,13 +72,13 @@ namespace OEMSDBackupRestore
             var chatMessageStore = await Windows.ApplicationModel.Chat.ChatMessageManager.RequestStoreAsync();
             var messageList = new List<ChatMessage>();
             IReadOnlyList<ChatMessage> chatMessageBatch = null;
-            var smsReader = chatMessageStore.GetMessageReader();
+            var messageReader = chatMessageStore.GetMessageReader();
 
             // ReadBatchAsync hands back messages a batch at a time; the loop only stops on an
             // empty batch, so every message gets read before the list is split up.
             do
             {
-                chatMessageBatch = await smsReader.ReadBatchAsync();
+                chatMessageBatch = await messageReader.ReadBatchAsync();
                 messageList.AddRange(chatMessageBatch);
             } while (chatMessageBatch.Count > 0);
 

@@ -34,7 +34,7 @@ namespace OEMSDBackupRestore
             App app = (Application.Current as App);
             if (app.folderPickerContinuationArgs != null)
             {
-                ContinueFileOpenPicker(app.folderPickerContinuationArgs);
+                ContinueFolderPicker(app.folderPickerContinuationArgs);
             }
             string backupFolderToken = string.Empty;
             if (appSettings.Contains("BackupFolder"))
@@ -158,7 +158,7 @@ namespace OEMSDBackupRestore
             folderPicker.PickFolderAndContinue();
         }
 
-        public async void ContinueFileOpenPicker(FolderPickerContinuationEventArgs args)
+        public async void ContinueFolderPicker(FolderPickerContinuationEventArgs args)
         {
             // Check if we're continuing folder picker
             var operation = args.ContinuationData["Operation"] as String;

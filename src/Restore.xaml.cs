@@ -70,10 +70,10 @@ namespace OEMSDBackupRestore
 
             (Application.Current as App).BackupManager.StartProcess();
 
-            ProgressIndicator prgbrRestoreProgress = new ProgressIndicator();
-            prgbrRestoreProgress.IsVisible = true;
-            prgbrRestoreProgress.IsIndeterminate = true;
-            SystemTray.SetProgressIndicator(this, prgbrRestoreProgress);
+            ProgressIndicator progressIndicator = new ProgressIndicator();
+            progressIndicator.IsVisible = true;
+            progressIndicator.IsIndeterminate = true;
+            SystemTray.SetProgressIndicator(this, progressIndicator);
 
             // HasBeenInterrupted is checked before each category, so Stop takes effect between
             // categories.
@@ -81,24 +81,24 @@ namespace OEMSDBackupRestore
             {
                 Action showProgressAsIndeterminate = () =>
                 {
-                    prgbrRestoreProgress.Text = "preparing to restore contacts . . .";
-                    prgbrRestoreProgress.IsIndeterminate = true; // Set the progress bar as indeterminate while the contacts are being loaded
+                    progressIndicator.Text = "preparing to restore contacts . . .";
+                    progressIndicator.IsIndeterminate = true; // Set the progress bar as indeterminate while the contacts are being loaded
                 };
 
                 Action<int> loadWithKnownProcessStepCount = (int total) =>
                 {
-                    prgbrRestoreProgress.Text = "restoring contacts . . .";
-                    prgbrRestoreProgress.IsIndeterminate = false; // We know the total number of contacts, so we set the progress
-                    prgbrRestoreProgress.Value = 0;
+                    progressIndicator.Text = "restoring contacts . . .";
+                    progressIndicator.IsIndeterminate = false; // We know the total number of contacts, so we set the progress
+                    progressIndicator.Value = 0;
                 };
 
                 Action<int, int> drawProgress = (int progress, int total) =>
                 {
                     // Called for each contact; updates the progress text and value.
 
-                    prgbrRestoreProgress.Text = string.Format("restoring contacts . . . ({0} of {1})", progress, total);
+                    progressIndicator.Text = string.Format("restoring contacts . . . ({0} of {1})", progress, total);
                     // The value is a fraction from 0 to 1, e.g. 25 of 100 gives 0.25.
-                    prgbrRestoreProgress.Value = ((double)progress / total);
+                    progressIndicator.Value = ((double)progress / total);
                 };
 
                 // The selected list-picker item is passed as the backup file name.
@@ -109,21 +109,21 @@ namespace OEMSDBackupRestore
             {
                 Action showProgressAsIndeterminate = () =>
                 {
-                    prgbrRestoreProgress.Text = "preparing to restore all sms . . .";
-                    prgbrRestoreProgress.IsIndeterminate = true; // Set the progress bar as indeterminate while the messages are being loaded
+                    progressIndicator.Text = "preparing to restore all sms . . .";
+                    progressIndicator.IsIndeterminate = true; // Set the progress bar as indeterminate while the messages are being loaded
                 };
 
                 Action<int> loadWithKnownProcessStepCount = (int total) =>
                 {
-                    prgbrRestoreProgress.Text = "restoring sms . . .";
-                    prgbrRestoreProgress.IsIndeterminate = false; // We know the total number of messages, so we set the progress
-                    prgbrRestoreProgress.Value = 0;
+                    progressIndicator.Text = "restoring sms . . .";
+                    progressIndicator.IsIndeterminate = false; // We know the total number of messages, so we set the progress
+                    progressIndicator.Value = 0;
                 };
 
                 Action<int, int> drawProgress = (int progress, int total) =>
                 {
-                    prgbrRestoreProgress.Text = string.Format("restoring sms . . . ({0} of {1})", progress, total);
-                    prgbrRestoreProgress.Value = ((double)progress / total);
+                    progressIndicator.Text = string.Format("restoring sms . . . ({0} of {1})", progress, total);
+                    progressIndicator.Value = ((double)progress / total);
                 };
 
                 // This is called with false when the SMS backup fails its integrity check, and the
@@ -148,21 +148,21 @@ namespace OEMSDBackupRestore
             {
                 Action showProgressAsIndeterminate = () =>
                 {
-                    prgbrRestoreProgress.Text = "preparing to restore all mms . . .";
-                    prgbrRestoreProgress.IsIndeterminate = true; // Set the progress bar as indeterminate while the messages are being loaded
+                    progressIndicator.Text = "preparing to restore all mms . . .";
+                    progressIndicator.IsIndeterminate = true; // Set the progress bar as indeterminate while the messages are being loaded
                 };
 
                 Action<int> loadWithKnownProcessStepCount = (int total) =>
                 {
-                    prgbrRestoreProgress.Text = "restoring mms . . .";
-                    prgbrRestoreProgress.IsIndeterminate = false; // We know the total number of messages, so we set the progress
-                    prgbrRestoreProgress.Value = 0;
+                    progressIndicator.Text = "restoring mms . . .";
+                    progressIndicator.IsIndeterminate = false; // We know the total number of messages, so we set the progress
+                    progressIndicator.Value = 0;
                 };
 
                 Action<int, int> drawProgress = (int progress, int total) =>
                 {
-                    prgbrRestoreProgress.Text = string.Format("restoring mms . . . ({0} of {1})", progress, total);
-                    prgbrRestoreProgress.Value = ((double)progress / total);
+                    progressIndicator.Text = string.Format("restoring mms . . . ({0} of {1})", progress, total);
+                    progressIndicator.Value = ((double)progress / total);
                 };
 
                 Action<bool> showIntegrityCheckResult = (bool isVerified) =>
@@ -196,10 +196,10 @@ namespace OEMSDBackupRestore
 
             // The final text reflects whether Stop was pressed during the run.
             if (!(Application.Current as App).BackupManager.HasBeenInterrupted())
-                prgbrRestoreProgress.Text = "restore complete . . .";
+                progressIndicator.Text = "restore complete . . .";
             else
-                prgbrRestoreProgress.Text = "restore interrupted . . .";
-            prgbrRestoreProgress.IsIndeterminate = false;
+                progressIndicator.Text = "restore interrupted . . .";
+            progressIndicator.IsIndeterminate = false;
 
             DisplayHelper.releaseDisplayRequest();
         }
